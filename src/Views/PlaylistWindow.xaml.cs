@@ -1,207 +1,242 @@
 using System;
-using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Win32;
 using HotelBGMPlayer.Data;
 using HotelBGMPlayer.Models;
-using Microsoft.EntityFrameworkCore;
+using NAudio.Wave;
 
 namespace HotelBGMPlayer.Views
 {
     public partial class PlaylistWindow : Window
     {
-        private HotelBGMContext _context;
-        public ObservableCollection<Playlist> Playlists { get; set; } = new ObservableCollection<Playlist>();
+        private readonly HotelBGMContext _context;
+        private Playlist? _selectedPlaylist;
 
         public PlaylistWindow()
         {
             InitializeComponent();
             _context = new HotelBGMContext();
-            DataContext = this;
-            LoadData();
+            // Creates the schema from the model when the file has none; an existing database is
+            // left as it is.
+            _context.Database.EnsureCreated(); // Ensure database exists
+            LoadPlaylists();
         }
 
-        private void LoadData()
+        private void LoadPlaylists()
         {
-            try
-            {
-                // Tracks are loaded in TrackOrder, and the default playlist is listed first, with
-                // the rest sorted by name.
-                var playlists = _context.Playlists
-                    .Include(p => p.Tracks.OrderBy(t => t.TrackOrder))
-                    .OrderByDescending(p => p.IsDefault)
-                    .ThenBy(p => p.Name)
-                    .ToList();
+            // Sorted by name, so a renamed playlist can move in the list.
+            var playlists = _context.Playlists.OrderBy(p => p.Name).ToList();
+            PlaylistsListBox.ItemsSource = playlists;
+        }
 
-                Playlists.Clear();
-                foreach (var playlist in playlists)
+        /// <summary>
+        /// Loads the chosen playlist with its items and their tracks; with nothing selected, the
+        /// details panel is hidden.
+        /// </summary>
+        private void PlaylistsListBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            var item = PlaylistsListBox.SelectedItem;
+            if (item is Playlist playlist)
+            {
+                // Refresh to get tracks
+                _selectedPlaylist = _context.Playlists
+                    .Include(p => p.PlaylistItems)
+                    .ThenInclude(pi => pi.Track)
+                    .FirstOrDefault(p => p.PlaylistId == playlist.PlaylistId);
+
+                if (_selectedPlaylist != null)
                 {
-                    Playlists.Add(playlist);
+                    DetailsPanel.Visibility = Visibility.Visible;
+                    NameTextBox.Text = _selectedPlaylist.Name;
+                    DescriptionTextBox.Text = _selectedPlaylist.Description;
+                    IsDefaultCheckBox.IsChecked = _selectedPlaylist.IsDefault;
+                    RefreshTracksList();
                 }
             }
-            catch (Exception ex)
+            else
             {
-                MessageBox.Show($"Error loading playlists: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                DetailsPanel.Visibility = Visibility.Collapsed;
+                _selectedPlaylist = null;
             }
         }
 
-        private void NewPlaylist_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Shows the items in SortOrder order; the # column displays SortOrder, not the row
+        /// position.
+        /// </summary>
+        private void RefreshTracksList()
         {
-            // This playlist has Id 0 and exists only in memory until it is saved.
-            var playlist = new Playlist { Name = "New Playlist" };
-            Playlists.Add(playlist);
-            PlaylistsListBox.SelectedItem = playlist;
+            if (_selectedPlaylist != null)
+            {
+                var tracks = _selectedPlaylist.PlaylistItems.OrderBy(pi => pi.SortOrder).ToList();
+                TracksDataGrid.ItemsSource = tracks;
+            }
         }
 
-        private async void DeletePlaylist_Click(object sender, RoutedEventArgs e)
+        private void AddPlaylist_Click(object sender, RoutedEventArgs e)
         {
-            if (PlaylistsListBox.SelectedItem is Playlist playlist)
+            var newPlaylist = new Playlist
             {
-                if (MessageBox.Show($"Delete playlist '{playlist.Name}'?", "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                Name = "New Playlist",
+                Description = "Created " + System.DateTime.Now.ToString("g"),
+                IsActive = true
+            };
+
+            _context.Playlists.Add(newPlaylist);
+            _context.SaveChanges();
+            LoadPlaylists();
+            
+            // Select the new playlist
+            PlaylistsListBox.SelectedValue = newPlaylist.PlaylistId;
+        }
+
+        /// <summary>
+        /// The row is found again through the context before removal, and only after the user
+        /// confirms.
+        /// </summary>
+        private void DeletePlaylist_Click(object sender, RoutedEventArgs e)
+        {
+            if (PlaylistsListBox.SelectedItem is Playlist selected)
+            {
+                if (MessageBox.Show($"Are you sure you want to delete '{selected.Name}'?", "Confirm Delete", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
-                    // Id 0 means the playlist was never saved, so it is removed from the list
-                    // without touching the database.
-                    if (playlist.Id != 0)
+                    var playlist = _context.Playlists.Find(selected.PlaylistId);
+                    if (playlist != null)
                     {
+                        _context.Playlists.Remove(playlist);
+                        _context.SaveChanges();
+                        LoadPlaylists();
+                    }
+                }
+            }
+        }
+
+        private void AddTracks_Click(object sender, RoutedEventArgs e)
+        {
+            if (_selectedPlaylist == null) return;
+
+            var dlg = new OpenFileDialog
+            {
+                Multiselect = true,
+                Filter = "Audio Files|*.mp3;*.wav;*.ogg;*.m4a|All Files|*.*"
+            };
+
+            if (dlg.ShowDialog() == true)
+            {
+                // Continues numbering after the current highest SortOrder, so a playlist ending at
+                // 5 gets 6, 7, 8 for three new files; an empty playlist starts at 1. Gaps left by
+                // removed tracks are never closed.
+                int sortOrder = _selectedPlaylist.PlaylistItems.Any() ? _selectedPlaylist.PlaylistItems.Max(pi => pi.SortOrder) : 0;
+
+                foreach (var filename in dlg.FileNames)
+                {
+                    // 1. Get or Create Track
+                    var track = _context.Tracks.FirstOrDefault(t => t.FilePath == filename);
+                    if (track == null)
+                    {
+                        track = new Track
+                        {
+                            FilePath = filename,
+                            DisplayName = System.IO.Path.GetFileNameWithoutExtension(filename),
+                            TrackType = TrackType.Background,
+                            IsActive = true,
+                            CreatedAt = System.DateTime.Now
+                        };
+
+                        // Try to get duration
                         try
                         {
-                             // Delete tracks first
-                             var existingTracks = _context.Tracks.Where(t => t.PlaylistId == playlist.Id).ToList();
-                             _context.Tracks.RemoveRange(existingTracks);
-                             
-                             // Delete playlist
-                             _context.Playlists.Remove(playlist);
-                             await _context.SaveChangesAsync();
+                            using (var reader = new AudioFileReader(filename))
+                            {
+                                // The cast drops the fractional part, so 187.9 seconds is stored
+                                // as 187.
+                                track.DurationSeconds = (int)reader.TotalTime.TotalSeconds;
+                            }
                         }
-                        catch(Exception ex)
-                        {
-                             MessageBox.Show($"Error deleting from DB: {ex.Message}");
-                             // On a failed delete the playlist stays in the list, so the user can
-                             // see that it still exists.
-                             return;
-                        }
+                        catch { /* ignore metadata error */ }
+
+                        _context.Tracks.Add(track);
                     }
-                    Playlists.Remove(playlist);
-                }
-            }
-        }
 
-        private async void SavePlaylist_Click(object sender, RoutedEventArgs e)
-        {
-            if (PlaylistsListBox.SelectedItem is Playlist playlist)
-            {
-                if (string.IsNullOrWhiteSpace(playlist.Name))
-                {
-                    MessageBox.Show("Please enter a playlist name.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                try
-                {
-                    // New playlists have Id 0, which FindAsync does not find, so they go down the
-                    // add branch.
-                    var existingPlaylist = await _context.Playlists.FindAsync(playlist.Id);
-                    
-                    if (existingPlaylist == null)
+                    // 2. Add to Playlist
+                    sortOrder++;
+                    var playlistItem = new PlaylistItem
                     {
-                        // Add new playlist together with the tracks it already holds
-                        _context.Playlists.Add(playlist);
-                    }
-                    else
-                    {
-                        // Update existing
-                        _context.Entry(existingPlaylist).CurrentValues.SetValues(playlist);
-                        
-                        // Replace the stored tracks with the current collection
-                        var oldTracks = await _context.Tracks.Where(t => t.PlaylistId == playlist.Id).ToListAsync();
-                        // All stored tracks are deleted and the in-memory ones are added back.
-                        // This is how removals made through RemoveTrack_Click reach the database.
-                        _context.Tracks.RemoveRange(oldTracks);
-                        
-                        foreach(var track in playlist.Tracks)
-                        {
-                            track.PlaylistId = playlist.Id;
-                            _context.Tracks.Add(track);
-                        }
-                    }
-                    
-                    await _context.SaveChangesAsync();
-                    
-                    // Refresh to ensure we have DB IDs
-                    LoadData();
-                    
-                    MessageBox.Show("Playlist saved!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                        Playlist = _selectedPlaylist,
+                        Track = track,
+                        SortOrder = sortOrder
+                    };
+                    _context.PlaylistItems.Add(playlistItem);
                 }
-                catch (Exception ex)
-                {
-                    MessageBox.Show($"Error saving playlist: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
+
+                // One save commits every new track and playlist item together, after the whole
+                // loop.
+                _context.SaveChanges();
+                RefreshTracksList();
             }
-        }
-
-        private void Close_Click(object sender, RoutedEventArgs e)
-        {
-            // The context is disposed only through this button. Closing the window another way
-            // leaves it undisposed.
-            _context.Dispose();
-            Close();
-        }
-
-        private void AddTrack_Click(object sender, RoutedEventArgs e)
-        {
-            if (PlaylistsListBox.SelectedItem is Playlist playlist)
-            {
-                var dialog = new Microsoft.Win32.OpenFileDialog
-                {
-                    Filter = "Audio Files (*.mp3;*.wav;*.flac;*.m4a;*.wma)|*.mp3;*.wav;*.flac;*.m4a;*.wma|All Files (*.*)|*.*",
-                    Multiselect = true,
-                    Title = "Select Audio Files"
-                };
-                
-
-                if (dialog.ShowDialog() == true)
-                {
-                    foreach (string file in dialog.FileNames)
-                    {
-                        var track = new Track
-                        {
-                            FilePath = file,
-                            FileName = System.IO.Path.GetFileName(file),
-                            TrackOrder = playlist.Tracks.Count + 1,
-                            IsActive = true
-                        };
-                        playlist.Tracks.Add(track);
-                    }
-                    // Tracks are saved as soon as they are added, unlike removals, which wait for
-                    // an explicit save.
-                    SaveTimeout_Click(sender, e);
-                }
-            }
-        }
-
-        private void SaveTimeout_Click(object sender, RoutedEventArgs e)
-        {
-            // Persist the current playlist immediately
-             SavePlaylist_Click(sender, e);
         }
 
         private void RemoveTrack_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button button && button.Tag is Track track)
+            if (TracksDataGrid.SelectedItem is PlaylistItem selectedItem)
             {
-                // The owning playlist is found by reference from the button's Tag. The track is
-                // removed from memory only, and is not deleted until the playlist is saved.
-                var playlist = Playlists.FirstOrDefault(p => p.Tracks.Contains(track));
-                if (playlist != null)
+                _context.PlaylistItems.Remove(selectedItem);
+                _context.SaveChanges();
+                
+                // Refresh local object
+                var id = _selectedPlaylist!.PlaylistId;
+                _selectedPlaylist = _context.Playlists
+                    .Include(p => p.PlaylistItems)
+                    .ThenInclude(pi => pi.Track)
+                    .First(p => p.PlaylistId == id);
+                    
+                RefreshTracksList();
+            }
+        }
+
+        private void SaveChanges_Click(object sender, RoutedEventArgs e)
+        {
+            if (_selectedPlaylist != null)
+            {
+                _selectedPlaylist.Name = NameTextBox.Text;
+                _selectedPlaylist.Description = DescriptionTextBox.Text;
+                
+                // Other defaults are cleared only when this playlist is newly marked, which keeps
+                // at most one default among playlists saved through this screen.
+                if (IsDefaultCheckBox.IsChecked == true && !_selectedPlaylist.IsDefault)
                 {
-                    if (MessageBox.Show($"Remove '{track.FileName}' from playlist?", "Confirm Removal", 
-                        MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    // Unset other defaults
+                    var others = _context.Playlists.Where(p => p.IsDefault && p.PlaylistId != _selectedPlaylist.PlaylistId);
+                    foreach (var other in others)
                     {
-                        playlist.Tracks.Remove(track);
+                        other.IsDefault = false;
                     }
                 }
+                // Unticking the box clears the default without choosing another one, which can
+                // leave no default.
+                _selectedPlaylist.IsDefault = IsDefaultCheckBox.IsChecked == true;
+                _selectedPlaylist.UpdatedAt = DateTime.Now;
+                
+                _context.SaveChanges();
+                
+                MessageBox.Show("Playlist saved successfully.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                // Reloading replaces the list's items, so the saved playlist is selected again by
+                // id, and the selection handler fills the details from the database.
+                LoadPlaylists(); // Refresh list name
+                PlaylistsListBox.SelectedValue = _selectedPlaylist.PlaylistId; // Reselect
             }
+        }
+        
+        /// <summary>
+        /// The context lives as long as this window and is released when it closes.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            _context.Dispose();
+            base.OnClosed(e);
         }
     }
 }
