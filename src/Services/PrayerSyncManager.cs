@@ -242,7 +242,7 @@ namespace HotelBGMPlayer.Services
             {
                 // Used when the API fails, throws, or returns nothing; the API error is kept for
                 // diagnostics.
-                times = CalculateLocalTimes();
+                times = CalculateLocalTimes(QatarToday());
                 source = "Local Calculation (Offline)";
                 // Even though we used local, 'error' might hold the API error (e.g. no internet)
             }
@@ -342,9 +342,8 @@ namespace HotelBGMPlayer.Services
             // Local Calculation Fallback
             if (!success || times == null || times.Count == 0)
             {
-                // CalculateLocalTimes always computes for today, so a future date that falls back
-                // here is stored with today's times.
-                times = CalculateLocalTimes();
+                // The offline times are computed for the date being synced.
+                times = CalculateLocalTimes(date);
                 source = "Local Calculation (Offline)";
             }
 
@@ -393,14 +392,14 @@ namespace HotelBGMPlayer.Services
             return source ?? "Unknown Source";
         }
 
-        private Dictionary<string, string> CalculateLocalTimes()
+        private Dictionary<string, string> CalculateLocalTimes(DateTime date)
         {
             // Coordinates for Doha (Fallback / Verification)
             double lat = 25.2854; 
             double lon = 51.5310;
             
             // Fixed Doha coordinates, so offline times are only valid for that location.
-            var pt = PrayerTimesCalculator.Calculate(lat, lon, QatarToday(), CalculationMethod.Qatar);
+            var pt = PrayerTimesCalculator.Calculate(lat, lon, date, CalculationMethod.Qatar);
             
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {

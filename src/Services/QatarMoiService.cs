@@ -1,0 +1,67 @@
+using System.Globalization;
+using System.Net.Http;
+using System.Text.Json;
+using HotelBGMPlayer.Data;
+
+namespace HotelBGMPlayer.Services
+{
+    /// <summary>
+    /// Reads the day's prayer times for Doha from the prayer-times API (Qatar MOI method). The
+    /// API's address is the Settings row PrayerApiUrl. Failures come back in the result, not as
+    /// exceptions.
+    /// </summary>
+    public class QatarMoiService : IDisposable
+    {
+        private const string DefaultApiUrl = "https://api.aladhan.com/v1/";
+        private readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+
+        /// <summary>
+        /// Today in Qatar, which is UTC+3 all year.
+        /// </summary>
+        public Task<PrayerTimesResult> GetPrayerTimesAsync()
+        {
+            return GetPrayerTimesForDateAsync(DateTime.UtcNow.AddHours(3).Date);
+        }
+
+        public async Task<PrayerTimesResult> GetPrayerTimesForDateAsync(DateTime date)
+        {
+            var result = new PrayerTimesResult();
+            try
+            {
+                using (var context = new HotelBGMContext())
+                {
+                    var setting = await context.Settings.FindAsync("PrayerApiUrl");
+                    result.Source = string.IsNullOrWhiteSpace(setting?.SettingValue) ? DefaultApiUrl : setting.SettingValue;
+                }
+
+                // The invariant culture keeps the Gregorian calendar whatever the machine's culture.
+                var url = $"{result.Source}timings/{date.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)}?latitude=25.2854&longitude=51.5310&method=10";
+                using var response = await _httpClient.GetAsync(url);
+                response.EnsureSuccessStatusCode();
+
+                using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+                result.Times = json.RootElement.GetProperty("data").GetProperty("timings").EnumerateObject()
+                    .ToDictionary(t => t.Name, t => t.Value.GetString() ?? string.Empty, StringComparer.OrdinalIgnoreCase);
+                result.Success = true;
+            }
+            catch (Exception ex)
+            {
+                result.Error = ex.Message;
+            }
+            return result;
+        }
+
+        public void Dispose()
+        {
+            _httpClient.Dispose();
+        }
+    }
+
+    public class PrayerTimesResult
+    {
+        public bool Success { get; set; }
+        public Dictionary<string, string>? Times { get; set; }
+        public string? Error { get; set; }
+        public string? Source { get; set; }
+    }
+}
