@@ -9,7 +9,9 @@ using HotelBGMPlayer.Models;
 namespace HotelBGMPlayer.Services
 {
     /// <summary>
-    /// All calls share one injected context, so overlapping calls on it must be avoided.
+    /// Reads share one injected context, so overlapping reads on it must be avoided. Each entry is
+    /// written through a context of its own, because timer and playback threads log while the
+    /// shared context may be busy on the UI thread.
     /// </summary>
     public class LoggingService
     {
@@ -37,10 +39,9 @@ namespace HotelBGMPlayer.Services
                     PrayerTypeId = prayerTypeId
                 };
 
-                // If SaveChanges fails, the entry stays tracked in the shared context and is saved
-                // again by the next successful SaveChanges.
-                _context.PlaybackLogs.Add(log);
-                await _context.SaveChangesAsync();
+                using var context = new HotelBGMContext();
+                context.PlaybackLogs.Add(log);
+                await context.SaveChangesAsync();
             }
             catch (Exception ex)
             {

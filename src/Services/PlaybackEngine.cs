@@ -55,7 +55,8 @@ namespace HotelBGMPlayer.Services
                     throw new FileNotFoundException($"Audio file not found: {filePath}");
 
                 _audioFileReader = new AudioFileReader(filePath);
-                // Carries over the last applied level, which may differ from the target volume.
+                // Starts at the target volume that Volume stored, not at the last faded level.
+                _currentVolume = _targetVolume;
                 _audioFileReader.Volume = _currentVolume;
 
                 _waveOut = new WaveOutEvent();
@@ -232,8 +233,9 @@ namespace HotelBGMPlayer.Services
 
         private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
         {
-            // Ignore events when we're intentionally stopping (e.g., track change or app closing)
-            if (_isStopping)
+            // Ignore events when we're intentionally stopping (e.g., track change or app closing),
+            // and those an output raises after it has been stopped and replaced.
+            if (_isStopping || sender != _waveOut)
                 return;
                 
             if (e.Exception != null)
