@@ -12,7 +12,7 @@ namespace HotelBGMPlayer.Services
     /// </summary>
     public class QatarMoiService : IDisposable
     {
-        private const string DefaultApiUrl = "https://api.aladhan.com/v1/";
+        public const string DefaultApiUrl = "https://api.aladhan.com/v1/";
         private readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>

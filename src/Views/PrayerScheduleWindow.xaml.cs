@@ -521,6 +521,14 @@ namespace HotelBGMPlayer.Views
             {
                 var result = await Task.Run(async () =>
                 {
+                    // The same address that sync asks: the Settings row PrayerApiUrl, or the default.
+                    string apiUrl;
+                    using (var context = new HotelBGMContext())
+                    {
+                        var setting = await context.Settings.FindAsync("PrayerApiUrl");
+                        apiUrl = string.IsNullOrWhiteSpace(setting?.SettingValue) ? QatarMoiService.DefaultApiUrl : setting.SettingValue;
+                    }
+
                     using var client = new System.Net.Http.HttpClient();
                     // Ten seconds bounds the check. HttpClient reports a timeout as
                     // TaskCanceledException, which is caught below.
@@ -528,7 +536,7 @@ namespace HotelBGMPlayer.Views
                     
                     try
                     {
-                        var url = "https://api.aladhan.com/v1/timings?latitude=25.2854&longitude=51.5310&method=10";
+                        var url = $"{apiUrl}timings?latitude=25.2854&longitude=51.5310&method=10";
                         // Only reachability is tested. The response body is discarded.
                         await client.GetStringAsync(url);
                         return (Success: true, Message: "✓ Connection successful!\n\nThe prayer times API is accessible from this PC.\n\nIf sync still fails, check the diagnostics logs.", Error: (string?)null);

@@ -1,6 +1,7 @@
 // Stand-in for the online prayer-times API that QatarMoiService asks (it is not reachable from
 // the test machines). It listens on 127.0.0.1 and answers
 //   GET /v1/timings/{dd-MM-yyyy}?latitude=..&longitude=..&method=10
+//   GET /v1/timings?latitude=..&longitude=..&method=10   (no date: today in Qatar, UTC+3)
 // with {"code":200,"status":"OK","data":{"timings":{"Fajr":"HH:mm",...}}}, computed for that date
 // and place by the program's own PrayerTimesCalculator; any other request gets 404.
 // Run by hand: dotnet run --project stubs/PrayerTimesApi -- 5080
@@ -55,8 +56,10 @@ namespace PrayerTimesApi
             const string prefix = "/v1/timings/";
             var path = request.Url!.AbsolutePath;
             var query = request.QueryString;
-            if (request.HttpMethod != "GET" || !path.StartsWith(prefix) || query["method"] != "10"
-                || !DateTime.TryParseExact(path.Substring(prefix.Length), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+            var date = DateTime.UtcNow.AddHours(3).Date;
+            if (request.HttpMethod != "GET" || query["method"] != "10"
+                || (path != "/v1/timings" && !(path.StartsWith(prefix)
+                    && DateTime.TryParseExact(path.Substring(prefix.Length), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out date)))
                 || !double.TryParse(query["latitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
                 || !double.TryParse(query["longitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
             {
