@@ -23,16 +23,22 @@ namespace HotelBGMPlayer.Services
             return GetPrayerTimesForDateAsync(DateTime.UtcNow.AddHours(3).Date);
         }
 
+        /// <summary>
+        /// The Settings row PrayerApiUrl, or the default address when it is blank or missing.
+        /// </summary>
+        public static async Task<string> GetApiUrlAsync()
+        {
+            using var context = new HotelBGMContext();
+            var setting = await context.Settings.FindAsync("PrayerApiUrl");
+            return string.IsNullOrWhiteSpace(setting?.SettingValue) ? DefaultApiUrl : setting.SettingValue;
+        }
+
         public async Task<PrayerTimesResult> GetPrayerTimesForDateAsync(DateTime date)
         {
             var result = new PrayerTimesResult();
             try
             {
-                using (var context = new HotelBGMContext())
-                {
-                    var setting = await context.Settings.FindAsync("PrayerApiUrl");
-                    result.Source = string.IsNullOrWhiteSpace(setting?.SettingValue) ? DefaultApiUrl : setting.SettingValue;
-                }
+                result.Source = await GetApiUrlAsync();
 
                 // The invariant culture keeps the Gregorian calendar whatever the machine's culture.
                 var url = $"{result.Source}timings/{date.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)}?latitude=25.2854&longitude=51.5310&method=10";

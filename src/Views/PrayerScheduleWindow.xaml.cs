@@ -521,13 +521,8 @@ namespace HotelBGMPlayer.Views
             {
                 var result = await Task.Run(async () =>
                 {
-                    // The same address that sync asks: the Settings row PrayerApiUrl, or the default.
-                    string apiUrl;
-                    using (var context = new HotelBGMContext())
-                    {
-                        var setting = await context.Settings.FindAsync("PrayerApiUrl");
-                        apiUrl = string.IsNullOrWhiteSpace(setting?.SettingValue) ? QatarMoiService.DefaultApiUrl : setting.SettingValue;
-                    }
+                    // The same address that sync asks.
+                    var apiUrl = await QatarMoiService.GetApiUrlAsync();
 
                     using var client = new System.Net.Http.HttpClient();
                     // Ten seconds bounds the check. HttpClient reports a timeout as

@@ -5,6 +5,7 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using HotelBGMPlayer.Data;
 using HotelBGMPlayer.Models;
+using HotelBGMPlayer.Services;
 
 namespace HotelBGMPlayer.Views
 {
@@ -36,7 +37,7 @@ namespace HotelBGMPlayer.Views
             { "AutoSyncTime3", "" },
             { "AutoSyncTime4", "" },
             { "AutoSyncTime5", "" },
-            { "PrayerApiUrl", "https://api.aladhan.com/v1/" }
+            { "PrayerApiUrl", QatarMoiService.DefaultApiUrl }
         };
 
         private readonly HotelBGMContext _context;
