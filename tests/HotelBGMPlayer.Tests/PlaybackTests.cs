@@ -188,7 +188,7 @@ namespace HotelBGMPlayer.Tests
             Assert.Equal(SystemMode.Prayer, _manager.CurrentMode);
             Assert.Equal(PlaybackState.Paused, _manager.BackgroundEngine.State);
             Assert.Equal(0.3f, ReaderVolume(_manager.PrayerEngine));
-            Assert.True(Logged(LogEventType.PrayerStart));
+            Assert.True(await WaitUntil(() => Logged(LogEventType.PrayerStart)));
 
             Assert.True(await WaitUntil(() => Logged(LogEventType.BackgroundResume)));
             Assert.Equal(SystemMode.BackgroundMusic, _manager.CurrentMode);
@@ -220,7 +220,7 @@ namespace HotelBGMPlayer.Tests
 
             Assert.True(await WaitUntil(() => _manager.CurrentMode == SystemMode.WaitingForPrayer));
             Assert.Equal(PlaybackState.Paused, _manager.BackgroundEngine.State);
-            Assert.True(Logged(LogEventType.BackgroundPause));
+            Assert.True(await WaitUntil(() => Logged(LogEventType.BackgroundPause)));
         }
 
         [Fact]
