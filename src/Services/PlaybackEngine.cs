@@ -13,6 +13,9 @@ namespace HotelBGMPlayer.Services
         private AudioFileReader? _audioFileReader;
         private PlaybackState _state;
         private System.Threading.Timer? _fadeTimer;
+        // The task of the running fade. Whatever drops its timer cancels it, so its caller never
+        // waits on a fade that can no longer end.
+        private TaskCompletionSource<bool>? _fadeCompletion;
         private float _targetVolume = 0.7f;
         private float _currentVolume = 0.7f;
         private bool _isDisposed = false;
@@ -111,10 +114,11 @@ namespace HotelBGMPlayer.Services
             // Set flag to prevent repeated TrackCompleted events
             _isStopping = true;
             
-            // The fade timer is dropped before the output, so no callback writes to a disposed
-            // reader.
+            // The fade timer is dropped before the output. A callback already running holds its
+            // own reference to the reader.
             _fadeTimer?.Dispose();
             _fadeTimer = null;
+            _fadeCompletion?.TrySetCanceled();
             
             if (_waveOut != null)
             {
@@ -140,6 +144,7 @@ namespace HotelBGMPlayer.Services
 
             ChangeState(PlaybackState.FadingOut);
             _fadeTimer?.Dispose();
+            _fadeCompletion?.TrySetCanceled();
 
             var startVolume = _currentVolume;
             // For example, 3 seconds gives 60 steps 50 ms apart. From 0.7, each step lowers the
@@ -148,11 +153,12 @@ namespace HotelBGMPlayer.Services
             var volumeStep = startVolume / steps;
             var intervalMs = (int)(1000.0 / 20); // 20 steps per second
 
-            var tcs = new TaskCompletionSource<bool>();
+            var tcs = _fadeCompletion = new TaskCompletionSource<bool>();
             var currentStep = 0;
             _fadeTimer = new System.Threading.Timer(_ =>
             {
-                if (_audioFileReader == null || _isDisposed)
+                var reader = _audioFileReader;
+                if (reader == null || _isDisposed)
                 {
                     _fadeTimer?.Dispose();
                     tcs.TrySetResult(true);
@@ -163,7 +169,7 @@ namespace HotelBGMPlayer.Services
                 // The clamp stops float rounding from producing a small negative volume on the
                 // last step.
                 _currentVolume = Math.Max(0.0f, startVolume - (volumeStep * currentStep));
-                _audioFileReader.Volume = _currentVolume;
+                reader.Volume = _currentVolume;
 
                 if (currentStep >= steps || _currentVolume <= 0.0f)
                 {
@@ -195,17 +201,19 @@ namespace HotelBGMPlayer.Services
             // Runs after Play, so listeners see Playing and then FadingIn.
             ChangeState(PlaybackState.FadingIn);
             _fadeTimer?.Dispose();
+            _fadeCompletion?.TrySetCanceled();
 
             var steps = durationSeconds * 20; // 20 steps per second for smooth fading
             // Fades toward the target volume, not toward the level before the fade.
             var volumeStep = _targetVolume / steps;
             var intervalMs = (int)(1000.0 / 20); // 20 steps per second
 
-            var tcs = new TaskCompletionSource<bool>();
+            var tcs = _fadeCompletion = new TaskCompletionSource<bool>();
             var currentStep = 0;
             _fadeTimer = new System.Threading.Timer(_ =>
             {
-                if (_audioFileReader == null || _isDisposed)
+                var reader = _audioFileReader;
+                if (reader == null || _isDisposed)
                 {
                     _fadeTimer?.Dispose();
                     tcs.TrySetResult(true);
@@ -214,7 +222,7 @@ namespace HotelBGMPlayer.Services
 
                 currentStep++;
                 _currentVolume = Math.Min(_targetVolume, volumeStep * currentStep);
-                _audioFileReader.Volume = _currentVolume;
+                reader.Volume = _currentVolume;
 
                 if (currentStep >= steps || _currentVolume >= _targetVolume)
                 {

@@ -151,9 +151,29 @@ namespace HotelBGMPlayer.Tests
             _manager.NextTrack();
             Assert.Equal(tracks[1], _manager.CurrentTrack.TrackId);
             Assert.Equal(PlaybackState.Playing, _manager.BackgroundEngine.State);
+            // Each replaced output reports its stop late; that must not end the new track.
+            await Task.Delay(500);
+            Assert.Equal(tracks[1], _manager.CurrentTrack.TrackId);
 
             _manager.PauseBackgroundMusic();
             Assert.Equal(PlaybackState.Paused, _manager.BackgroundEngine.State);
+        }
+
+        [Fact]
+        public async Task FadeOut_LeavesTheNextTrackAtTheSetVolume_AndEndsWhenStopped()
+        {
+            AddBackgroundTracks(10, 10);
+            await PlayBeforeStart();
+            var engine = _manager.BackgroundEngine;
+
+            await engine.FadeOutAsync(1);
+            Assert.Equal(PlaybackState.Paused, engine.State);
+            _manager.NextTrack();
+            Assert.Equal(0.7f, ReaderVolume(engine));
+
+            var fade = engine.FadeOutAsync(5);
+            engine.Stop();
+            Assert.Same(fade, await Task.WhenAny(fade, Task.Delay(3000)));
         }
 
         [Theory]
