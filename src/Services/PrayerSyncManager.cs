@@ -45,6 +45,8 @@ namespace HotelBGMPlayer.Services
         private Timer? _timer;
         private readonly QatarMoiService _moiService;
         private readonly SemaphoreSlim _syncLock = new SemaphoreSlim(1, 1);
+        // Set by Stop, so a run still in progress schedules no next run.
+        private volatile bool _stopped;
 
         public PrayerSyncManager()
         {
@@ -55,6 +57,7 @@ namespace HotelBGMPlayer.Services
         {
             // Drops any pending timer so a restart does not leave two chains of runs.
             _timer?.Dispose();
+            _stopped = false;
             
             // Run immediately on start (async fire-and-forget)
             _ = Task.Run(async () => await RunSyncLoop());
@@ -122,9 +125,18 @@ namespace HotelBGMPlayer.Services
                                     continue;
                             }
 
-                            // Missing date → download fresh data
-                            await SyncDateAsync(targetDate);
-                            syncedCount++;
+                            // Missing date → download fresh data; a day that fails is logged and
+                            // the rest of the window still syncs.
+                            try
+                            {
+                                await SyncDateAsync(targetDate);
+                                syncedCount++;
+                            }
+                            catch (Exception ex)
+                            {
+                                using var ctxError = new HotelBGMContext();
+                                await new LoggingService(ctxError).LogAsync(LogEventType.Error, $"Auto-sync failed for {targetDate:yyyy-MM-dd}: {ex.Message}");
+                            }
                         }
 
                         // log how many days were recovered (if any)
@@ -179,6 +191,7 @@ namespace HotelBGMPlayer.Services
                 }
 
                 // 6. Schedule Next Run
+                if (_stopped) return;
                 _timer?.Dispose();
                 // One-shot timer (infinite period); each run sets up the next, so the loop
                 // continues only while runs keep completing.
@@ -434,6 +447,7 @@ namespace HotelBGMPlayer.Services
 
         public void Stop()
         {
+            _stopped = true;
             _timer?.Dispose();
         }
 
@@ -441,7 +455,8 @@ namespace HotelBGMPlayer.Services
         {
             Stop();
             _moiService.Dispose();
-            _syncLock.Dispose();
+            // A run in progress holds the lock and releases it itself when it ends.
+            if (_syncLock.Wait(0)) _syncLock.Dispose();
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using HotelBGMPlayer.Data;
 using HotelBGMPlayer.Models;
 using HotelBGMPlayer.Services;
@@ -113,6 +114,24 @@ namespace HotelBGMPlayer.Tests
             Assert.Equal(CalculatedTimes(today.AddDays(2)), StoredTimes(today.AddDays(2)));
             Assert.Equal("01:00", Assert.Single(StoredTimes(today.AddDays(1))).Value);
             Assert.Empty(StoredTimes(today.AddDays(3)));
+        }
+
+        [Fact]
+        public async Task AutoSync_DisposedDuringARun_EndsWithoutSchedulingAnother()
+        {
+            // Takes the request and never answers, so the run waits until the manager is disposed.
+            var silentApi = new TcpListener(IPAddress.Loopback, 0);
+            silentApi.Start();
+            SetSettings(("PrayerApiUrl", $"http://127.0.0.1:{((IPEndPoint)silentApi.LocalEndpoint).Port}/v1/"), ("AutoSyncDaysAhead", "1"));
+            var manager = new PrayerSyncManager();
+
+            var run = (Task)typeof(PrayerSyncManager).GetMethod("RunSyncLoop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(manager, null)!;
+            using var request = await silentApi.AcceptTcpClientAsync();
+            manager.Dispose();
+            await run;
+
+            Assert.Null(typeof(PrayerSyncManager).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(manager));
+            silentApi.Stop();
         }
 
         [Theory]
