@@ -29,9 +29,9 @@ namespace HotelBGMPlayer
                 // 2. setup Database
                 using (var context = new HotelBGMContext())
                 {
-                    // Any exception from the create or the probe queries below sends control to
-                    // the catch, which drops the whole database file and recreates it, so every
-                    // stored playlist, schedule and log is lost.
+                    // Only an old schema (SQLITE_ERROR: no such table or column) drops the whole
+                    // database file and recreates it. Any other failure, such as a locked file,
+                    // goes to the outer catch and leaves the data in place.
                     try 
                     {
                         // Enterprise Update Step: Just ensure file exists, don't wipe data.
@@ -45,7 +45,7 @@ namespace HotelBGMPlayer
                         context.PrayerSchedules.FirstOrDefault();
                         context.Settings.FirstOrDefault();
                     }
-                    catch (Exception)
+                    catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 1)
                     {
                         // Schema Check Failed (Columns missing). FORCE DELETE logic.
                         context.Database.EnsureDeleted();
