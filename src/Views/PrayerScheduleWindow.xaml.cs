@@ -85,7 +85,6 @@ namespace HotelBGMPlayer.Views
         {
             // The grid is bound to this same list instance, which is why it is rebound at the end
             // of this method.
-            _scheduleItems.Clear();
             using var context = new HotelBGMContext();
 
             // Only active prayer types get rows, in their configured sort order.
@@ -108,6 +107,10 @@ namespace HotelBGMPlayer.Views
                 .Where(ps => ps.Date.Date == date.Date)
                 .ToListAsync();
             System.Diagnostics.Debug.WriteLine($"Found {dbSchedule.Count} schedule items for date {date:yyyy-MM-dd}");
+
+            // Cleared after the last query, so a load started while this one waited cannot add
+            // its rows to the same list as well.
+            _scheduleItems.Clear();
 
             foreach (var pt in prayerTypes)
             {
@@ -171,9 +174,10 @@ namespace HotelBGMPlayer.Views
                 }
 
                 using var context = new HotelBGMContext();
-                // Saving replaces the day: all existing rows for the date are removed and the rows
-                // are re-added in the same SaveChanges call.
-                var existing = await context.PrayerSchedules.Where(ps => ps.Date == date).ToListAsync();
+                // Saving replaces the day: all existing rows for the date, matched on the date part
+                // as the load does, are removed and the rows are re-added in the same SaveChanges
+                // call.
+                var existing = await context.PrayerSchedules.Where(ps => ps.Date.Date == date.Date).ToListAsync();
                 context.PrayerSchedules.RemoveRange(existing);
                 
                 foreach (var item in _scheduleItems)
@@ -468,7 +472,7 @@ namespace HotelBGMPlayer.Views
                     // 3rd writes three days. The start day is rewritten as well.
                     while (currentDate <= finalDate)
                     {
-                        var existing = await context.PrayerSchedules.Where(ps => ps.Date == currentDate).ToListAsync();
+                        var existing = await context.PrayerSchedules.Where(ps => ps.Date.Date == currentDate).ToListAsync();
                         if (existing.Any())
                         {
                             context.PrayerSchedules.RemoveRange(existing);

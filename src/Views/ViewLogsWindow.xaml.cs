@@ -80,11 +80,17 @@ namespace HotelBGMPlayer.Views
         {
             if (MessageBox.Show("This will delete logs older than 30 days. Continue?", "Confirm Clear", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                // Unlike LoadLogs, this await has no try/catch, so a failure here propagates out
-                // of the handler.
-                await _loggingService.ClearOldLogsAsync(30);
-                MessageBox.Show("Old logs cleared successfully.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
-                LoadLogs();
+                // As in LoadLogs, a failure is shown here and never leaves the async void handler.
+                try
+                {
+                    await _loggingService.ClearOldLogsAsync(30);
+                    MessageBox.Show("Old logs cleared successfully.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                    LoadLogs();
+                }
+                catch (System.Exception ex)
+                {
+                    MessageBox.Show($"Error clearing logs: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
