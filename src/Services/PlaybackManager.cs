@@ -402,6 +402,10 @@ private async void OnPrayerTrackCompleted(object sender, TrackCompletedEventArgs
         await _loggingService.LogAsync(LogEventType.PrayerEnd, "Prayer audio completed");
         PrayerEnded?.Invoke(this, new PrayerEventArgs());
 
+        // Quiet hours that began during the buffer keep their mode; the monitor resumes music
+        // when they end.
+        if (_currentMode == SystemMode.QuietHours) return;
+
         if (_resumeBackgroundAfterPrayer)
         {
             if (_currentPlaylistItems == null || !_currentPlaylistItems.Any())

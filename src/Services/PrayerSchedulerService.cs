@@ -98,10 +98,11 @@ namespace HotelBGMPlayer.Services
                 var currentTime = now.TimeOfDay;
                 var today = now.Date;
 
-                // Get today's schedules
+                // Get today's schedules, and tomorrow's for an approaching check past midnight
+                var tomorrow = today.AddDays(1);
                 var prayerSchedules = await context.PrayerSchedules
                     .Include(ps => ps.PrayerType)
-                    .Where(ps => ps.Date == today && ps.Enabled)
+                    .Where(ps => (ps.Date == today || ps.Date == tomorrow) && ps.Enabled)
                     .ToListAsync();
 
                 // Get buffer time setting
@@ -122,19 +123,19 @@ namespace HotelBGMPlayer.Services
 
                     // Check if approaching prayer (buffer time before)
                     var bufferTime = nowMinuteSpan.Add(TimeSpan.FromMinutes(bufferMinutes));
+                    var bufferDate = today;
                     // Wraps past midnight: at 23:58 with a 3-minute buffer the target becomes
-                    // 00:01, but only today's schedules are loaded, so a prayer just after
-                    // midnight is matched against today's date, not tomorrow's.
-                    if (bufferTime.TotalDays >= 1) bufferTime = bufferTime.Subtract(TimeSpan.FromDays(1));
+                    // 00:01 of tomorrow's schedule.
+                    if (bufferTime.TotalDays >= 1) { bufferTime = bufferTime.Subtract(TimeSpan.FromDays(1)); bufferDate = tomorrow; }
 
                     // Exact equality means the approaching event fires only in the single minute
                     // that lies exactly bufferMinutes before the prayer.
-                    if (prayerTime == bufferTime)
+                    if (prayerTime == bufferTime && schedule.Date == bufferDate)
                     {
                         PrayerApproaching?.Invoke(this, schedule);
                     }
 
-                    if (prayerTime == nowMinuteSpan)
+                    if (prayerTime == nowMinuteSpan && schedule.Date == today)
                     {
                         // Get prayer audio settings
                         var prayerAudio = await context.PrayerAudios
