@@ -283,7 +283,7 @@ namespace HotelBGMPlayer.Views
 
             using var context = new HotelBGMContext();
             // This read is synchronous and blocks the UI thread while the query runs.
-            var prevSchedule = context.PrayerSchedules.Include(ps => ps.PrayerType).Where(ps => ps.Date == prevDate).ToList();
+            var prevSchedule = context.PrayerSchedules.Include(ps => ps.PrayerType).Where(ps => ps.Date.Date == prevDate).ToList();
             
             if (!prevSchedule.Any())
             {
@@ -540,7 +540,8 @@ namespace HotelBGMPlayer.Views
                         await client.GetStringAsync(url);
                         return (Success: true, Message: "✓ Connection successful!\n\nThe prayer times API is accessible from this PC.\n\nIf sync still fails, check the diagnostics logs.", Error: (string?)null);
                     }
-                    catch (System.Net.Http.HttpRequestException ex)
+                    // Also an address in PrayerApiUrl that is not a valid http(s) URL.
+                    catch (Exception ex) when (ex is not System.Threading.Tasks.TaskCanceledException)
                     {
                         return (Success: false, Message: $"✗ Connection failed!\n\nCannot reach prayer times API.", Error: ex.Message);
                     }
@@ -550,8 +551,7 @@ namespace HotelBGMPlayer.Views
                     }
                 });
 
-                // Any other exception type escapes the task, skips this check, and is not caught
-                // in this method. The finally block still re-enables the button.
+                // The finally block re-enables the button.
                 if (result.Success)
                 {
                     MessageBox.Show(result.Message, "Connection Test - Success", MessageBoxButton.OK, MessageBoxImage.Information);
