@@ -34,7 +34,7 @@ namespace HotelBGMPlayer
                     // goes to the outer catch and leaves the data in place.
                     try 
                     {
-                        // Enterprise Update Step: Just ensure file exists, don't wipe data.
+                        // Just ensure file exists, don't wipe data.
                         context.Database.EnsureCreated();
 
                         // Verify tables exist.

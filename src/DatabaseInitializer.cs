@@ -17,7 +17,7 @@ namespace HotelBGMPlayer
         {
             try
             {
-                // 1. USE EnsureCreated for clean start and schema setup.
+                // Use EnsureCreated for clean start and schema setup.
                 context.Database.EnsureCreated();
 
                 // Add default prayer types if they don't exist

@@ -151,7 +151,7 @@ namespace HotelBGMPlayer.Services
             // volume by about 0.0117.
             var steps = durationSeconds * 20; // 20 steps per second for smooth fading
             var volumeStep = startVolume / steps;
-            var intervalMs = (int)(1000.0 / 20); // 20 steps per second
+            var intervalMs = 1000 / 20; // 20 steps per second
 
             var tcs = _fadeCompletion = new TaskCompletionSource<bool>();
             var currentStep = 0;
@@ -206,7 +206,7 @@ namespace HotelBGMPlayer.Services
             var steps = durationSeconds * 20; // 20 steps per second for smooth fading
             // Fades toward the target volume, not toward the level before the fade.
             var volumeStep = _targetVolume / steps;
-            var intervalMs = (int)(1000.0 / 20); // 20 steps per second
+            var intervalMs = 1000 / 20; // 20 steps per second
 
             var tcs = _fadeCompletion = new TaskCompletionSource<bool>();
             var currentStep = 0;

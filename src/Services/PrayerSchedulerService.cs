@@ -95,7 +95,6 @@ namespace HotelBGMPlayer.Services
                 // Recorded before the queries run, so a minute whose query fails is not retried on
                 // the next tick.
                 _lastCheckedMinute = nowMinute;
-                var currentTime = now.TimeOfDay;
                 var today = now.Date;
 
                 // Get today's schedules, and tomorrow's for an approaching check past midnight
