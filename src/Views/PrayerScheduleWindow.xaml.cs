@@ -540,14 +540,14 @@ namespace HotelBGMPlayer.Views
                         await client.GetStringAsync(url);
                         return (Success: true, Message: "✓ Connection successful!\n\nThe prayer times API is accessible from this PC.\n\nIf sync still fails, check the diagnostics logs.", Error: (string?)null);
                     }
-                    // Also an address in PrayerApiUrl that is not a valid http(s) URL.
-                    catch (Exception ex) when (ex is not System.Threading.Tasks.TaskCanceledException)
-                    {
-                        return (Success: false, Message: $"✗ Connection failed!\n\nCannot reach prayer times API.", Error: ex.Message);
-                    }
                     catch (System.Threading.Tasks.TaskCanceledException)
                     {
                         return (Success: false, Message: "✗ Connection timeout!\n\nThe API is not responding (slow connection or firewall blocking).", Error: "Timeout after 10 seconds");
+                    }
+                    // Also an address in PrayerApiUrl that is not a valid http(s) URL.
+                    catch (Exception ex)
+                    {
+                        return (Success: false, Message: $"✗ Connection failed!\n\nCannot reach prayer times API.", Error: ex.Message);
                     }
                 });
 
